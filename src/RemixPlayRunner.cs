@@ -105,8 +105,6 @@ namespace RemixOSPlayer
             });
 
             StringBuilder currentVersion = new StringBuilder();
-            process.BeginOutputReadLine();
-
             process.OutputDataReceived += (sender, e) =>
             {
                 if (e.Data != null)
@@ -114,6 +112,8 @@ namespace RemixOSPlayer
                     currentVersion.Append(e.Data);
                 }
             };
+
+            process.BeginOutputReadLine();
 
             process.WaitForExit();
             if (process.ExitCode == 0 && currentVersion.Length > 0)
@@ -441,7 +441,10 @@ namespace RemixOSPlayer
                 returnFromWindow = true;
             }
 
-            currentProcess.WaitForExit(100);
+            if (currentProcess.WaitForExit(100))
+            {
+                currentProcess.WaitForExit();
+            }
             Logger.Debug("exit loop");
             if (returnFromWindow)
             {
@@ -607,7 +610,7 @@ namespace RemixOSPlayer
         {
             return string.Format(" -append \"qemu=1 clocksource=pit android.checkjni=1 console=ttyS0,38400 androidboot.hardware=ranchu " +
                                  " qemu.gles=1 androidboot.selinux=permissive android.qemud=1" +
-                                 " ndns=2 androidboot.serialno={0}",
+                                 " ndns=2 androidboot.serialno={0}\"",
                     SerialNumber.Get());
         }
 
