@@ -1,6 +1,9 @@
 using System;
+using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.VisualBasic.Devices;
+using RemixOSPlayer.Utilities;
 
 namespace RemixOSPlayer
 {
@@ -54,6 +57,37 @@ namespace RemixOSPlayer
             runner = new RemixPlayRunner();
             runner.OnVtNotEnabled += AskToContinueWithoutVt;
             runner.OnRebootRequired += TellToReboot;
+            Shown += (sender, e) => CheckForUpdate();
+        }
+
+        private void CheckForUpdate()
+        {
+            try
+            {
+                UpdateChecker.RemixOSPlayerVersion latest = UpdateChecker.Check();
+                if (latest == null || latest.version <= Assembly.GetExecutingAssembly().GetName().Version)
+                {
+                    return;
+                }
+                string question = string.Format("Remix OS Player {0}, released {1}, is available.\n\n{2}\n\nDownload its torrent now?",
+                    latest.version, latest.releaseDate, latest.description);
+                if (MessageBox.Show(question, Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                {
+                    return;
+                }
+                string torrentPath = Path.Combine(Utility.getCurrentInstalledPath(), "Remix_OS_Player_" + latest.version + ".torrent");
+                File.Delete(torrentPath);
+                UpdateChecker.GetTorrentFile(latest, torrentPath);
+                MessageBox.Show("The torrent of the new version is saved as " + torrentPath, Text);
+            }
+            catch (UpdateChecker.InternetConnectionException)
+            {
+                Logger.Error("update check: no connection to the update server");
+            }
+            catch (UpdateChecker.ServerFailureException e)
+            {
+                Logger.Error("update check: server failure: " + e.Message);
+            }
         }
 
         private void AddRow(string label, Control input)
