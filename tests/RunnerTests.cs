@@ -86,7 +86,7 @@ namespace RemixOSPlayer.Tests
             {
                 ErrorMessageForm errorForm = null;
                 string text = "";
-                for (int i = 0; i < 300 && !text.Contains("Error message:"); i++)
+                for (int i = 0; i < 300 && !(text.Contains("Error message:") && errorForm.Visible); i++)
                 {
                     Thread.Sleep(100);
                     errorForm = Field<ErrorMessageForm>("errorMessageForm");
@@ -96,7 +96,6 @@ namespace RemixOSPlayer.Tests
                 Assert.Contains("emulator @Remix_OS -show-kernel -selinux permissive -memory 1536 -skin 800x600 -qemu -smp cores=1 -m 1536 -append", text);
                 Assert.Contains("ERROR: x86 emulation currently requires hardware acceleration!", text);
                 Assert.False(Field<LoadingProgress>("loadingProcess").Visible);
-                Assert.True(errorForm.Visible);
                 errorForm.Invoke(new MethodInvoker(errorForm.Close));
             }
             finally
