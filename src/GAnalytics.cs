@@ -1,6 +1,7 @@
 using RemixOSPlayer.Utilities;
 using System;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Threading;
 using Microsoft.Win32;
@@ -41,6 +42,7 @@ namespace RemixOSPlayer
         }
 
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private JAHelper.Parameters buildMetric()
         {
             if (isMetricBuilt)

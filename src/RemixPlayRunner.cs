@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Management;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -154,6 +155,8 @@ namespace RemixOSPlayer
             p.UseShellExecute = false;
             p.WindowStyle = ProcessWindowStyle.Hidden;
             var process = Process.Start(p);
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             process.WaitForExit();
             if (process.ExitCode == 1)
             {
@@ -359,6 +362,7 @@ namespace RemixOSPlayer
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void Process_OutputDataReceived(object sender, DataReceivedEventArgs e)
         {
             if (e.Data == null)
@@ -583,6 +587,7 @@ namespace RemixOSPlayer
                 {
                     addLogProcess.Kill();
                 }
+                addLogProcess.WaitForExit();
             }
             finally
             {

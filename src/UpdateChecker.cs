@@ -64,13 +64,15 @@ namespace RemixOSPlayer
                 if (r != null)
                 {
                     HttpStatusCode code = r.StatusCode;
+                    String description = r.StatusDescription;
+                    r.Close();
                     switch (code)
                     {
                         case (HttpStatusCode.ServiceUnavailable):
                         case (HttpStatusCode.InternalServerError):
                         case (HttpStatusCode.Forbidden):
                         case (HttpStatusCode.NotFound):
-                            throw new ServerFailureException(r.StatusDescription);
+                            throw new ServerFailureException(description);
                         default:
                             throw new InternetConnectionException();
                     }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using RemixOSPlayer.Utilities;
 using Xunit;
@@ -48,6 +49,7 @@ namespace RemixOSPlayer.Tests
         [Theory]
         [InlineData("", 0, "", true)]
         [InlineData("reboot", 2, "", true)]
+        [InlineData("verbose", 0, "", true)]
         [InlineData("fail", 1, "This computer does not support Intel VT-x.\nHAXM cannot be installed.\n", false)]
         public void Haxm_InstallerResultAndInstalledVersion(string mode, int exitCode, string error, bool installed)
         {
@@ -57,7 +59,9 @@ namespace RemixOSPlayer.Tests
             {
                 Assert.False((bool)Call("IntelHaxmIsInstalled"));
                 object[] args = { null };
-                Assert.Equal(exitCode, Call("InstallIntelHaxm", args));
+                Task<object> install = Task.Run(() => Call("InstallIntelHaxm", args));
+                Assert.True(install.Wait(60000), "the installer's output was not read");
+                Assert.Equal(exitCode, install.Result);
                 Assert.Equal(error, args[0]);
                 Assert.Equal(installed, (bool)Call("IntelHaxmIsInstalled"));
             }
@@ -65,6 +69,18 @@ namespace RemixOSPlayer.Tests
             {
                 Environment.SetEnvironmentVariable("HAXM_STUB", null);
             }
+        }
+
+        [Fact]
+        public void Logcat_IsSavedWholeWhenAdbEnds()
+        {
+            typeof(RemixPlayRunner).GetField("parameter", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(runner, new Loader.SettingsParameter { shouldSaveLog = true });
+
+            Call("runAddLogProcess", "emulator-5554");
+            string[] logcat = File.ReadAllLines(Path.Combine(Field<string>("subLogPath"), "logcat.log"));
+            Assert.Equal(5, logcat.Length);
+            Assert.EndsWith("BOOT_TRACING_EVENT:Boot_Info,Launcher,ready", logcat[4]);
         }
 
         [Fact]
