@@ -123,7 +123,7 @@ namespace RemixOSPlayer
 
         public static RemixOSPlayerVersion Check()
         {
-            String url = @"http://config.updates.example/RemixOSPlayer/remixemu/windows/config.json";
+            String url = @"https://config.updates.example/RemixOSPlayer/remixemu/windows/config.json";
 
             try
             {

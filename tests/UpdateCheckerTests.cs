@@ -10,6 +10,15 @@ namespace RemixOSPlayer.Tests
         private const string Torrent = "d4:infod4:name4:teste";
         private const string TorrentSha1 = "6304e8d9f4853b1b60262a3626f161041f76931b";
 
+        // Mono compiles its web and TLS code on first use, which can take most of the second that Check allows; one request does it first.
+        static UpdateCheckerTests()
+        {
+            using (new TestServer(url => TestServer.Reply(200, "")))
+            {
+                WebRequest.Create("https://config.updates.example/").GetResponse().Close();
+            }
+        }
+
         private static string Config(string size)
         {
             return "{\"version\":\"2.0.0\",\"remixOSVersion\":\"3.0.207\",\"torrentUrl\":\"http://config.updates.example/new.torrent\"," +
@@ -27,7 +36,7 @@ namespace RemixOSPlayer.Tests
                 Assert.Equal("http://config.updates.example/new.torrent", latest.torrentUrl);
                 Assert.Equal(1048576, latest.size);
                 Assert.Equal("2026-12-01", latest.releaseDate);
-                Assert.Equal("http://config.updates.example/RemixOSPlayer/remixemu/windows/config.json", server.Requests.Take().Item1);
+                Assert.Equal("https://config.updates.example:443/RemixOSPlayer/remixemu/windows/config.json", server.Requests.Take().Item1);
             }
         }
 
