@@ -11,7 +11,7 @@ namespace RemixOSPlayer
     {
         public class SettingsParameter
         {
-            public int memroyInMB;
+            public int memoryInMB;
             public string resolution;
             public int cpuCores;
             public int userDataSizeInMB;
@@ -101,7 +101,7 @@ namespace RemixOSPlayer
             Hide();
             runner.Run(new SettingsParameter
             {
-                memroyInMB = (int)memoryInput.Value,
+                memoryInMB = (int)memoryInput.Value,
                 resolution = resolutionInput.Text,
                 cpuCores = (int)cpuCoresInput.Value,
                 userDataSizeInMB = (int)userDataSizeInput.Value,

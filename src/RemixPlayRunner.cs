@@ -214,13 +214,13 @@ namespace RemixOSPlayer
             StringBuilder parameter = new StringBuilder();
             parameter.Append(" -show-kernel ");
             parameter.Append(" -selinux permissive");
-            parameter.Append(" -memory " + this.parameter.memroyInMB);
+            parameter.Append(" -memory " + this.parameter.memoryInMB);
 
             //resolution
             parameter.Append(" -skin " + this.parameter.resolution);
 
             parameter.Append(" -qemu -smp cores=" + this.parameter.cpuCores);
-            parameter.Append(" -m " + this.parameter.memroyInMB);
+            parameter.Append(" -m " + this.parameter.memoryInMB);
             return parameter.ToString();
         }
 

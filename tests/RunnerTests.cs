@@ -92,7 +92,7 @@ namespace RemixOSPlayer.Tests
             {
                 runner.Run(new Loader.SettingsParameter
                 {
-                    memroyInMB = 1536, resolution = "800x600", cpuCores = 1, userDataSizeInMB = 100
+                    memoryInMB = 1536, resolution = "800x600", cpuCores = 1, userDataSizeInMB = 100
                 });
                 Application.Run();
             });
