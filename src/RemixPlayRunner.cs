@@ -25,7 +25,7 @@ namespace RemixOSPlayer
 
         public event UpdateStatusHandler OnStatusUpdate;
 
-        private LoadingProgress loadingProcess;
+        private LoadingProgress loadingProgress;
         private StringBuilder outputBuilder = new StringBuilder();
         private ErrorMessageForm errorMessageForm;
 
@@ -231,9 +231,9 @@ namespace RemixOSPlayer
             errorMessageForm.Show();
             errorMessageForm.Hide();
 
-            loadingProcess = new LoadingProgress();
-            loadingProcess.Show();
-            OnStatusUpdate += loadingProcess.OnStatusUpdate;
+            loadingProgress = new LoadingProgress();
+            loadingProgress.Show();
+            OnStatusUpdate += loadingProgress.OnStatusUpdate;
             (new Thread(RunRemixOS)).Start();
         }
 
@@ -246,10 +246,10 @@ namespace RemixOSPlayer
             {
                 if (!OnVtNotEnabled(vtBiosStatus))
                 {
-                    loadingProcess.Invoke(new MethodInvoker(() =>
+                    loadingProgress.Invoke(new MethodInvoker(() =>
                     {
-                        loadingProcess.ReadyToClose = true;
-                        loadingProcess.Close();
+                        loadingProgress.ReadyToClose = true;
+                        loadingProgress.Close();
                     }));
                     Application.Exit();
 
@@ -396,7 +396,7 @@ namespace RemixOSPlayer
             bool success = false;
             bool returnFromWindow = false;
             bool windowNotFound = false;
-            loadingProcess.Invoke(new MethodInvoker(() => { loadingProcess.Show(); }));
+            loadingProgress.Invoke(new MethodInvoker(() => { loadingProgress.Show(); }));
             do
             {
                 if (currentProcess.HasExited)
@@ -430,10 +430,10 @@ namespace RemixOSPlayer
                 }
                 sendGAEvent("Installation_Info", "LoadupEmulator", "success", "");
                 Logger.Debug("window found");
-                loadingProcess.Invoke(new MethodInvoker(() =>
+                loadingProgress.Invoke(new MethodInvoker(() =>
                 {
-                    loadingProcess.ReadyToClose = true;
-                    loadingProcess.Close();
+                    loadingProgress.ReadyToClose = true;
+                    loadingProgress.Close();
                 }));
                 Thread.Sleep(5000);
                 sem.WaitOne();
@@ -469,10 +469,10 @@ namespace RemixOSPlayer
             }
             else
             {
-                loadingProcess.Invoke(new MethodInvoker(() =>
+                loadingProgress.Invoke(new MethodInvoker(() =>
                 {
-                    loadingProcess.ReadyToClose = true;
-                    loadingProcess.Close();
+                    loadingProgress.ReadyToClose = true;
+                    loadingProgress.Close();
                 }));
 
                 if (outputBuilder.Length > 0)

@@ -111,7 +111,7 @@ namespace RemixOSPlayer.Tests
                 Assert.Contains("Error message:", text);
                 Assert.Contains("emulator @Remix_OS -show-kernel -selinux permissive -memory 1536 -skin 800x600 -qemu -smp cores=1 -m 1536 -append", text);
                 Assert.Contains("ERROR: x86 emulation currently requires hardware acceleration!", text);
-                Assert.False(Field<LoadingProgress>("loadingProcess").Visible);
+                Assert.False(Field<LoadingProgress>("loadingProgress").Visible);
                 errorForm.Invoke(new MethodInvoker(errorForm.Close));
             }
             finally
