@@ -47,7 +47,7 @@ namespace RemixOSPlayer
         private Semaphore sem = new Semaphore(0, 1);
 
         private Regex getEmulatorPortRegex = new Regex("console connections on port: ([0-9]+)");
-        private Regex bootTrackingPattern = new Regex(".*BOOT_TRACING_EVENT:([0-9a-zA-Z_-]+),([0-9a-zA-Z_-]+),([0-9a-zA-Z_-]+)(,([0-9a-zA-Z_-]*))?.*");
+        private Regex bootTracingPattern = new Regex(".*BOOT_TRACING_EVENT:([0-9a-zA-Z_-]+),([0-9a-zA-Z_-]+),([0-9a-zA-Z_-]+)(,([0-9a-zA-Z_-]*))?.*");
 
         public RemixPlayRunner()
         {
@@ -343,7 +343,7 @@ namespace RemixOSPlayer
 
         private void handleBootTracingLog(string line)
         {
-            Match match = bootTrackingPattern.Match(line);
+            Match match = bootTracingPattern.Match(line);
             if (match.Success)
             {
                 string category = match.Groups[1].Value;
