@@ -63,12 +63,10 @@ namespace RemixOSPlayer
             cachedParameters.dotnetversion = SystemInfo.GetDotNetVersion();
 
             Assembly assem = Assembly.GetExecutingAssembly();
-            String version = assem.GetName().Version.ToString();
-            cachedParameters.appversion = version;
+            cachedParameters.appversion = assem.GetName().Version.ToString();
 
             AssemblyTitleAttribute titleAttribute = (AssemblyTitleAttribute) (Attribute.GetCustomAttribute(assem, typeof (AssemblyTitleAttribute), false));
-            String titleName = titleAttribute.Title;
-            cachedParameters.appid = titleName;
+            cachedParameters.appid = titleAttribute.Title;
 
             return cachedParameters;
         }

@@ -621,11 +621,10 @@ namespace RemixOSPlayer
 
         private void ZipAllLogs()
         {
-            string sourcePath = subLogPath;
             string zipFileName = string.Format("log_{0}.zip", DateTime.Now.ToString("yyyyMMdd_HHmmss"));
             string destinationPath = Path.Combine(logPath, zipFileName);
-            ZipFile.CreateFromDirectory(sourcePath, destinationPath);
-            Directory.Delete(sourcePath, true);
+            ZipFile.CreateFromDirectory(subLogPath, destinationPath);
+            Directory.Delete(subLogPath, true);
         }
     }
 }
